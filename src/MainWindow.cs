@@ -81,4 +81,37 @@ namespace OpenVPN.Admin
                   action.AccelPath = path;
             }
       }
+
+      // The window's box: the menu bar at its top, the toolbar under it once set.
+      public class Appview : VBox
+      {
+            MenuBar menu;
+            Toolbar toolbar;
+
+            public Appview(string name) : base(false, 0)
+            {
+                  Name = name;
+                  menu = new MenuBar();
+                  PackStart(menu, false, false, 0);
+            }
+
+            public MenuShell Menu {
+                  get {
+                        return menu;
+                  }
+            }
+
+            public Toolbar Toolbar {
+                  get {
+                        return toolbar;
+                  }
+                  set {
+                        if (toolbar != null)
+                              Remove(toolbar);
+                        toolbar = value;
+                        PackStart(toolbar, false, false, 0);
+                        ReorderChild(toolbar, 1);
+                  }
+            }
+      }
 }

@@ -11,6 +11,9 @@ using Microsoft.Win32;
 
 namespace OpenVPN.Admin
 {
+	// Handed the openvpn process's standard input when it asks for a key's pass phrase.
+	public delegate void ActivateDelegate(StreamWriter input);
+
 	public class Configuration
 	{
 		private string name;
@@ -358,7 +361,8 @@ namespace OpenVPN.Admin
 			if (win32)
 				p.WaitForExit(3000);
 			else
-				p.WaitForInputIdle();
+				try { p.WaitForInputIdle(); }
+				catch (InvalidOperationException) { } // it has already exited: nothing left to wait for
 
 			string log = GetFileContents(logfile);
 			if (log.IndexOf("Enter PEM pass phrase:") > 0 ||
@@ -378,7 +382,7 @@ namespace OpenVPN.Admin
 			string pidfile = pid_dir + dir_char + "openvpn." + entry + ".pid";
 			string statfile = pid_dir + dir_char + "openvpn." + entry + ".status";
 			int pid = int.Parse(GetFileContents(pidfile, true));
-			Mono.Unix.Syscall.kill(pid,Mono.Unix.Signum.SIGKILL);
+			Mono.Unix.Native.Syscall.kill(pid,Mono.Unix.Native.Signum.SIGKILL);
 			File.Delete(pidfile);
 			File.Delete(statfile);
 		}

@@ -1,0 +1,134 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace OpenVPN.Admin.Tests
+{
+      public class ConfigurationTests : TestBase
+      {
+            static string Run(string program, string args)
+            {
+                  Process p = Process.Start(new ProcessStartInfo(program, args) { UseShellExecute = false, RedirectStandardOutput = true });
+                  string output = p.StandardOutput.ReadToEnd();
+                  p.WaitForExit();
+                  Assert.Equal(0, p.ExitCode);
+                  return output;
+            }
+
+            [Fact]
+            public void ConfigurationIsReadSavedAndRenamed()
+            {
+                  File.WriteAllText(Folder + "oa-test-a.conf",
+                                    "# description: Office link\n; remote old.example.org\n#dev tap\ndev null\ndev tun\nremote vpn.example.org 1194\nnobind\nverb 3\n");
+
+                  Configuration cfg = new Configuration("oa-test-a");
+                  Assert.Equal("Office link", cfg.Description);
+                  Assert.Equal("null", cfg["dev"]);
+                  Assert.Equal("vpn.example.org 1194", cfg["remote"]);
+                  Assert.True(cfg.GetBool("nobind"));
+                  Assert.False(cfg.GetBool("persist-key"));
+                  Assert.Equal("Inactive", cfg["active"]);
+
+                  cfg.Name = "oa-test-b";
+                  cfg.Description = "Home link";
+                  cfg["verb"] = " ";
+                  cfg["port"] = "1195";
+                  cfg.SetBool("nobind", false);
+                  cfg.SetBool("persist-key", true);
+                  cfg.Save();
+
+                  Assert.False(File.Exists(Folder + "oa-test-a.conf"));
+                  Assert.Equal(new string[] { "# description: Home link", "dev null", "remote vpn.example.org 1194", "port 1195", "persist-key" },
+                               File.ReadAllLines(Folder + "oa-test-b.conf"));
+            }
+
+            [Fact]
+            public void EntriesKeysLocksAndDelete()
+            {
+                  File.WriteAllText(Folder + "oa-test-a.conf", "dev null\n");
+                  File.WriteAllText(Folder + "oa-test-k.key", "");
+                  Assert.Contains("oa-test-a", Configuration.Entries);
+                  Assert.Contains("oa-test-k", Configuration.Keys);
+                  Assert.DoesNotContain("oa-test-k", Configuration.Entries);
+
+                  Assert.False(Configuration.IsLocked("oa-test-a"));
+                  File.WriteAllText(Folder + "oa-test-a.lock", "");
+                  Assert.True(Configuration.IsLocked("oa-test-a"));
+
+                  Configuration.Delete("oa-test-a");
+                  Assert.DoesNotContain("oa-test-a", Configuration.Entries);
+            }
+
+            [Fact]
+            public void StatusAndLogAreReadFromTheirFiles()
+            {
+                  Assert.Equal("Inactive", Configuration.GetStatusFromEntry("oa-test-a"));
+                  File.WriteAllText("/var/run/openvpn.oa-test-a.status", "");
+                  Assert.Equal("Cannot retrieve connection status", Configuration.GetStatusFromEntry("oa-test-a"));
+                  File.WriteAllText("/var/run/openvpn.oa-test-a.status",
+                                    "OpenVPN STATISTICS\nUpdated,2026-01-01 00:00:00\nTUN/TAP read bytes,10\nTUN/TAP write bytes,20\n" +
+                                    "TCP/UDP read bytes,30\nTCP/UDP write bytes,40\nAuth read bytes,5\nEND\n");
+                  Assert.Equal("TUN/TAP (10,20) TCP/UDP (30,40)", Configuration.GetStatusFromEntry("oa-test-a"));
+
+                  Assert.Equal("", Configuration.LogContents("oa-test-a"));
+                  Directory.CreateDirectory("/var/log/openvpn");
+                  File.WriteAllText("/var/log/openvpn/oa-test-a.log", "Initialization Sequence Completed\n");
+                  Assert.Equal("Initialization Sequence Completed\n", Configuration.LogContents("oa-test-a"));
+            }
+
+            [Fact]
+            public void KeysAreAddedChangedClearedAndDeleted()
+            {
+                  string dir = Path.Combine(Path.GetTempPath(), "oa-test-keys");
+                  Directory.CreateDirectory(dir);
+                  try {
+                        Run("openssl", "genrsa -aes256 -passout pass:old -out " + dir + "/oa-test-k.key 2048");
+                        Configuration.AddKey(dir + "/oa-test-k.key");
+                  }
+                  finally {
+                        Directory.Delete(dir, true);
+                  }
+                  Assert.Contains("oa-test-k", Configuration.Keys);
+
+                  Assert.Throws<Exception>(() => Configuration.ChangeKey("oa-test-k", "wrong", "new"));
+                  Configuration.ChangeKey("oa-test-k", "old", "new");
+                  Assert.Throws<Exception>(() => Configuration.ClearKey("oa-test-k", "old"));
+                  Configuration.ClearKey("oa-test-k", "new");
+                  Assert.DoesNotContain("ENCRYPTED", File.ReadAllText(Folder + "oa-test-k.key"));
+                  Run("openssl", "rsa -check -noout -passin pass: -in " + Folder + "oa-test-k.key");
+
+                  File.WriteAllText(Folder + "oa-test-k.crt", "");
+                  Configuration.DeleteKey("oa-test-k");
+                  Assert.False(File.Exists(Folder + "oa-test-k.key"));
+                  Assert.False(File.Exists(Folder + "oa-test-k.crt"));
+            }
+
+            [Fact]
+            public void CertificateRequestIsMade()
+            {
+                  string dir = Path.Combine(Path.GetTempPath(), "oa-test-cert");
+                  try {
+                        Certificate cert = new Certificate();
+                        cert.Name = "OA Test";
+                        cert.EMail = "admin@example.org";
+                        cert.Country = "BR";
+                        cert.State = "SP";
+                        cert.City = "";
+                        cert.Organization = "";
+                        cert.Unit = "";
+                        cert.Passphrase = "secret";
+                        cert.Path = dir;
+                        cert.FilePrefix = "oa_test";
+                        cert.Make();
+
+                        Assert.Contains("ENCRYPTED", File.ReadAllText(dir + "/oa_test.key"));
+                        Assert.Contains("CN = OA Test, emailAddress = admin@example.org, C = BR, ST = SP",
+                                        Run("openssl", "req -noout -subject -in " + cert.RequestFile));
+                  }
+                  finally {
+                        Directory.Delete(dir, true);
+                  }
+            }
+      }
+}
