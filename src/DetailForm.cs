@@ -199,8 +199,8 @@ namespace OpenVPN.Admin
                   entryRouteGateway.Text = cfg["route-gateway"];
                   entryDHCP.Text = cfg["dhcp-option"];
                   entryRoute.Text = cfg["route"];
-                  entryRedirectGateway.Text = cfg["route-delay"];
-                  entryRouteDelay.Text = cfg["redirect-gateway"];
+                  entryRedirectGateway.Text = cfg["redirect-gateway"];
+                  entryRouteDelay.Text = cfg["route-delay"];
                   entryShaper.Text = cfg["shaper"];
                   entryInactive.Text = cfg["inactive"];
                   entryTunMtu.Text = cfg["tun-mtu"];
@@ -263,8 +263,8 @@ namespace OpenVPN.Admin
                   cfg["route-gateway"] = entryRouteGateway.Text;
                   cfg["dhcp-option"] = entryDHCP.Text;
                   cfg["route"] = entryRoute.Text;
-                  cfg["route-delay"] = entryRedirectGateway.Text;
-                  cfg["redirect-gateway"] = entryRouteDelay.Text;
+                  cfg["redirect-gateway"] = entryRedirectGateway.Text;
+                  cfg["route-delay"] = entryRouteDelay.Text;
                   cfg["shaper"] = entryShaper.Text;
                   cfg["inactive"] = entryInactive.Text;
                   cfg["tun-mtu"] = entryTunMtu.Text;

@@ -120,20 +120,21 @@ namespace OpenVPN.Admin
                   on_timer();
             }
 
-            public void on_new_clicked(object o, EventArgs args)
+            static void ShowModal(BaseDialog form)
             {
-                  DetailForm form = new DetailForm();
                   form.ShowModal();
                   form.Destroy();
             }
 
+            public void on_new_clicked(object o, EventArgs args)
+            {
+                  ShowModal(new DetailForm());
+            }
+
             public void on_properties_clicked(object o, EventArgs args)
             {
-                  if (selected == null)
-                        return;
-                  DetailForm form = new DetailForm(selected);
-                  form.ShowModal();
-                  form.Destroy();
+                  if (selected != null)
+                        ShowModal(new DetailForm(selected));
             }
 
             public void on_delete_clicked(object o, EventArgs args)
@@ -168,11 +169,8 @@ namespace OpenVPN.Admin
 
             public void on_log_clicked(object o, EventArgs args)
             {
-                  if (selected == null)
-                        return;
-                  LogForm form = new LogForm(selected);
-                  form.ShowModal();
-                  form.Destroy();
+                  if (selected != null)
+                        ShowModal(new LogForm(selected));
             }
 
             public void on_keys_clicked(object o, EventArgs args)
@@ -182,9 +180,7 @@ namespace OpenVPN.Admin
 
             public void on_certificate_clicked(object o, EventArgs args)
             {
-                  CertForm form = new CertForm();
-                  form.ShowModal();
-                  form.Destroy();
+                  ShowModal(new CertForm());
             }
 
             public void on_quit_clicked(object o, EventArgs args)

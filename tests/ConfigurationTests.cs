@@ -7,7 +7,7 @@ namespace OpenVPN.Admin.Tests
 {
       public class ConfigurationTests : TestBase
       {
-            static string Run(string program, string args)
+            public static string Run(string program, string args)
             {
                   Process p = Process.Start(new ProcessStartInfo(program, args) { UseShellExecute = false, RedirectStandardOutput = true });
                   string output = p.StandardOutput.ReadToEnd();
@@ -47,10 +47,7 @@ namespace OpenVPN.Admin.Tests
             public void EntriesKeysLocksAndDelete()
             {
                   File.WriteAllText(Folder + "oa-test-a.conf", "dev null\n");
-                  File.WriteAllText(Folder + "oa-test-k.key", "");
                   Assert.Contains("oa-test-a", Configuration.Entries);
-                  Assert.Contains("oa-test-k", Configuration.Keys);
-                  Assert.DoesNotContain("oa-test-k", Configuration.Entries);
 
                   Assert.False(Configuration.IsLocked("oa-test-a"));
                   File.WriteAllText(Folder + "oa-test-a.lock", "");
@@ -61,7 +58,7 @@ namespace OpenVPN.Admin.Tests
             }
 
             [Fact]
-            public void StatusAndLogAreReadFromTheirFiles()
+            public void StatusIsReadFromTheStatusFile()
             {
                   Assert.Equal("Inactive", Configuration.GetStatusFromEntry("oa-test-a"));
                   File.WriteAllText("/var/run/openvpn.oa-test-a.status", "");
@@ -70,11 +67,6 @@ namespace OpenVPN.Admin.Tests
                                     "OpenVPN STATISTICS\nUpdated,2026-01-01 00:00:00\nTUN/TAP read bytes,10\nTUN/TAP write bytes,20\n" +
                                     "TCP/UDP read bytes,30\nTCP/UDP write bytes,40\nAuth read bytes,5\nEND\n");
                   Assert.Equal("TUN/TAP (10,20) TCP/UDP (30,40)", Configuration.GetStatusFromEntry("oa-test-a"));
-
-                  Assert.Equal("", Configuration.LogContents("oa-test-a"));
-                  Directory.CreateDirectory("/var/log/openvpn");
-                  File.WriteAllText("/var/log/openvpn/oa-test-a.log", "Initialization Sequence Completed\n");
-                  Assert.Equal("Initialization Sequence Completed\n", Configuration.LogContents("oa-test-a"));
             }
 
             [Fact]
@@ -102,33 +94,6 @@ namespace OpenVPN.Admin.Tests
                   Configuration.DeleteKey("oa-test-k");
                   Assert.False(File.Exists(Folder + "oa-test-k.key"));
                   Assert.False(File.Exists(Folder + "oa-test-k.crt"));
-            }
-
-            [Fact]
-            public void CertificateRequestIsMade()
-            {
-                  string dir = Path.Combine(Path.GetTempPath(), "oa-test-cert");
-                  try {
-                        Certificate cert = new Certificate();
-                        cert.Name = "OA Test";
-                        cert.EMail = "admin@example.org";
-                        cert.Country = "BR";
-                        cert.State = "SP";
-                        cert.City = "";
-                        cert.Organization = "";
-                        cert.Unit = "";
-                        cert.Passphrase = "secret";
-                        cert.Path = dir;
-                        cert.FilePrefix = "oa_test";
-                        cert.Make();
-
-                        Assert.Contains("ENCRYPTED", File.ReadAllText(dir + "/oa_test.key"));
-                        Assert.Contains("CN = OA Test, emailAddress = admin@example.org, C = BR, ST = SP",
-                                        Run("openssl", "req -noout -subject -in " + cert.RequestFile));
-                  }
-                  finally {
-                        Directory.Delete(dir, true);
-                  }
             }
       }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text.RegularExpressions;
 using Gtk;
 using Xunit;
@@ -54,6 +55,18 @@ namespace OpenVPN.Admin.Tests
                   Assert.Null(Choose(form, "Disconnect"));
                   Assert.Equal("Inactive", Row(form, "oa-test-vpn", 2));
                   Assert.Equal("Inactive", form.StatusText);
+                  form.Destroy();
+            }
+
+            [Fact]
+            public void ConnectionThatCannotStartIsReported()
+            {
+                  File.WriteAllText(Folder + "oa-test-bad.conf", "dev null\nno-such-option\n");
+
+                  MainForm form = new MainForm();
+                  Assert.Equal("Inactive", Row(form, "oa-test-bad", 2));
+                  Assert.Equal("The connection could not be started; see its log.", Choose(form, "Connect"));
+                  Assert.Equal("Inactive", Row(form, "oa-test-bad", 2));
                   form.Destroy();
             }
       }

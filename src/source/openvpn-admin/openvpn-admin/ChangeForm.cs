@@ -28,7 +28,7 @@ namespace OpenVPN.Admin
 
 		void InitializeComponent()
 		{
-			Glade.XML gxml = new Glade.XML(null, "ovpnadmin.glade", "changeForm", null);
+			Glade.XML gxml = new Glade.XML(null, "openvpn-admin.glade", "changeForm", null);
 			gxml.Autoconnect(this);
 
 			changeForm.Icon = Gdk.Pixbuf.LoadFromResource("certificate.png");

@@ -373,6 +373,9 @@ namespace OpenVPN.Admin
 
 			p.WaitForExit(5000);
 			
+			// the daemon writes its pid file after its parent has exited
+			for (int i = 0; i < 50 && !File.Exists(pidfile); i++)
+				System.Threading.Thread.Sleep(100);
 			return File.Exists(pidfile);
 			
 		}
