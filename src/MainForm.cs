@@ -155,10 +155,8 @@ namespace OpenVPN.Admin
             {
                   PassForm pform = new PassForm();
 
-                  if (pform.Show() == ResponseType.Ok) {
+                  if (pform.Show() == ResponseType.Ok)
                         input.WriteLine(pform.Password);
-                        input.Flush();
-                  }
             }
 
             public void on_disconnect_clicked(object o, EventArgs args)
