@@ -44,7 +44,7 @@ namespace OpenVPN.Admin.Tests
             }
 
             [Fact]
-            public void EntriesKeysLocksAndDelete()
+            public void EntriesLocksAndDelete()
             {
                   File.WriteAllText(Folder + "oa-test-a.conf", "dev null\n");
                   Assert.Contains("oa-test-a", Configuration.Entries);

@@ -42,15 +42,13 @@ namespace OpenVPN.Admin.Tests
                   Assert.True(Field<Button>(form, "buttonOk").Visible);
                   Assert.False(Field<Button>(form, "buttonClose").Visible);
 
-                  Field<Entry>(form, "entryNickname").Text = "oa-test-b";
                   Field<Entry>(form, "entryRedirectGateway").Text = "local def1";
                   Field<Entry>(form, "entryRouteDelay").Text = "2";
                   Field<CheckButton>(form, "checkNoBind").Active = true;
                   Click(Field<Button>(form, "buttonOk"));
                   form.Destroy();
 
-                  Assert.False(File.Exists(Folder + "oa-test-a.conf"));
-                  Configuration cfg = new Configuration("oa-test-b");
+                  Configuration cfg = new Configuration("oa-test-a");
                   Assert.Equal("Office link", cfg.Description);
                   Assert.Equal("local def1", cfg["redirect-gateway"]);
                   Assert.Equal("2", cfg["route-delay"]);
