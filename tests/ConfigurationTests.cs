@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -7,15 +6,6 @@ namespace OpenVPN.Admin.Tests
 {
       public class ConfigurationTests : TestBase
       {
-            public static string Run(string program, string args)
-            {
-                  Process p = Process.Start(new ProcessStartInfo(program, args) { UseShellExecute = false, RedirectStandardOutput = true });
-                  string output = p.StandardOutput.ReadToEnd();
-                  p.WaitForExit();
-                  Assert.Equal(0, p.ExitCode);
-                  return output;
-            }
-
             [Fact]
             public void ConfigurationIsReadSavedAndRenamed()
             {

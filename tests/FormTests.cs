@@ -101,7 +101,7 @@ namespace OpenVPN.Admin.Tests
                         Assert.Equal("OA_Test.csr", Field<Label>(form, "labelReq").Text);
                         Assert.Contains("ENCRYPTED", File.ReadAllText(dir + "/OA_Test.key"));
                         Assert.Contains("CN = OA Test, emailAddress = admin@example.org, C = BR, ST = SP, L = Campinas",
-                                        ConfigurationTests.Run("openssl", "req -noout -subject -in " + dir + "/OA_Test.csr"));
+                                        Run("openssl", "req -noout -subject -in " + dir + "/OA_Test.csr"));
                         Assert.StartsWith("-----BEGIN CERTIFICATE REQUEST-----", Field<TextView>(form, "textRequest").Buffer.Text);
                   }
                   finally {
@@ -117,12 +117,8 @@ namespace OpenVPN.Admin.Tests
                   File.WriteAllText(Folder + "oa-test-k.key", "");
 
                   KeysForm form = new KeysForm();
-                  TreeModel model = Field<TreeView>(form, "listView").Model;
                   TreeIter iter;
-                  bool listed = false;
-                  for (bool valid = model.GetIterFirst(out iter); valid; valid = model.IterNext(ref iter))
-                        listed |= (string) model.GetValue(iter, 0) == "oa-test-k";
-                  Assert.True(listed);
+                  Assert.True(Find(Field<TreeView>(form, "listView").Model, "oa-test-k", out iter));
                   Assert.True(Field<Button>(form, "buttonDelete").Sensitive);
                   Field<Dialog>(form, "keysForm").Destroy();
             }

@@ -20,12 +20,10 @@ namespace OpenVPN.Admin.Tests
             {
                   ListStore store = Field<ListStore>(form, "listStore");
                   TreeIter iter;
-                  for (bool valid = store.GetIterFirst(out iter); valid; valid = store.IterNext(ref iter))
-                        if ((string) store.GetValue(iter, 0) == entry) {
-                              Field<TreeView>(form, "listView").Selection.SelectIter(iter);
-                              return (string) store.GetValue(iter, column);
-                        }
-                  return null;
+                  if (!Find(store, entry, out iter))
+                        return null;
+                  Field<TreeView>(form, "listView").Selection.SelectIter(iter);
+                  return (string) store.GetValue(iter, column);
             }
 
             [Fact]

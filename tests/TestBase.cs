@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using Gtk;
@@ -26,6 +27,24 @@ namespace OpenVPN.Admin.Tests
                               return (T) field.GetValue(form);
                   }
                   throw new ArgumentException(name);
+            }
+
+            // The row whose first column holds that name.
+            public static bool Find(TreeModel model, string name, out TreeIter iter)
+            {
+                  for (bool valid = model.GetIterFirst(out iter); valid; valid = model.IterNext(ref iter))
+                        if ((string) model.GetValue(iter, 0) == name)
+                              return true;
+                  return false;
+            }
+
+            public static string Run(string program, string args)
+            {
+                  Process p = Process.Start(new ProcessStartInfo(program, args) { UseShellExecute = false, RedirectStandardOutput = true });
+                  string output = p.StandardOutput.ReadToEnd();
+                  p.WaitForExit();
+                  Assert.Equal(0, p.ExitCode);
+                  return output;
             }
 
             // Runs a job and answers the message box it may open; returns that box's text.
