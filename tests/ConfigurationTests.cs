@@ -10,7 +10,8 @@ namespace OpenVPN.Admin.Tests
             public void ConfigurationIsReadSavedAndRenamed()
             {
                   File.WriteAllText(Folder + "oa-test-a.conf",
-                                    "# description: Office link\n; remote old.example.org\n#dev tap\ndev null\ndev tun\nremote vpn.example.org 1194\nnobind\nverb 3\n");
+                                    "# description: Office link\n; remote old.example.org\n#dev tap\ndev null\nremote vpn.example.org 1194\nnobind\n" +
+                                    "remote backup.example.org 1194\nverb 3\n");
 
                   Configuration cfg = new Configuration("oa-test-a");
                   Assert.Equal("Office link", cfg.Description);
@@ -29,7 +30,8 @@ namespace OpenVPN.Admin.Tests
                   cfg.Save();
 
                   Assert.False(File.Exists(Folder + "oa-test-a.conf"));
-                  Assert.Equal(new string[] { "# description: Home link", "dev null", "remote vpn.example.org 1194", "port 1195", "persist-key" },
+                  Assert.Equal(new string[] { "# description: Home link", "dev null", "remote vpn.example.org 1194", "remote backup.example.org 1194",
+                                             "port 1195", "persist-key" },
                                File.ReadAllLines(Folder + "oa-test-b.conf"));
             }
 

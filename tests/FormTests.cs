@@ -27,7 +27,7 @@ namespace OpenVPN.Admin.Tests
             public void DetailFormShowsAndSavesConnection()
             {
                   File.WriteAllText(Folder + "oa-test-a.conf",
-                                    "# description: Office link\ndev tun\nverb 4\nremote vpn.example.org 1194\n" +
+                                    "# description: Office link\ndev tun\nverb 4\nremote vpn.example.org 1194\nremote backup.example.org 1194\n" +
                                     "redirect-gateway def1\nroute-delay 5\npersist-key\ntls-auth ta.key 1\n");
 
                   DetailForm form = new DetailForm("oa-test-a");
@@ -54,6 +54,7 @@ namespace OpenVPN.Admin.Tests
                   Assert.Equal("2", cfg["route-delay"]);
                   Assert.Equal("vpn.example.org", cfg["remote"]);
                   Assert.Equal("1194", cfg["port"]);
+                  Assert.Contains("remote backup.example.org 1194", File.ReadAllLines(Folder + "oa-test-a.conf"));
                   Assert.Equal("ta.key 1", cfg["tls-auth"]);
                   Assert.Equal("4", cfg["verb"]);
                   Assert.True(cfg.GetBool("nobind"));
@@ -95,11 +96,17 @@ namespace OpenVPN.Admin.Tests
                         Assert.Equal(0, Field<Notebook>(form, "notebookArea").CurrentPage);
 
                         Field<Entry>(form, "entryPassAgain").Text = "secret";
+                        Field<Entry>(form, "entryKeySize").Text = "abc";
+                        Assert.Contains("Cannot open parameter file abc", Answer(delegate { form.on_create_clicked(null, EventArgs.Empty); }));
+                        Assert.Equal(0, Field<Notebook>(form, "notebookArea").CurrentPage);
+
+                        Field<Entry>(form, "entryKeySize").Text = "1024";
                         Click(Field<Button>(form, "buttonCreate"));
                         Assert.Equal(1, Field<Notebook>(form, "notebookArea").CurrentPage);
                         Assert.Equal("OA_Test.key", Field<Label>(form, "labelKey").Text);
                         Assert.Equal("OA_Test.csr", Field<Label>(form, "labelReq").Text);
                         Assert.Contains("ENCRYPTED", File.ReadAllText(dir + "/OA_Test.key"));
+                        Run("openssl", "rsa -check -noout -passin pass:secret -in " + dir + "/OA_Test.key");
                         Assert.Contains("CN = OA Test, emailAddress = admin@example.org, C = BR, ST = SP, L = Campinas",
                                         Run("openssl", "req -noout -subject -in " + dir + "/OA_Test.csr"));
                         Assert.StartsWith("-----BEGIN CERTIFICATE REQUEST-----", Field<TextView>(form, "textRequest").Buffer.Text);

@@ -53,9 +53,9 @@ namespace OpenVPN.Admin
 				                      FileChooserAction.SelectFolder,
 				                      Gtk.Stock.Cancel,ResponseType.Cancel,
 				                      Gtk.Stock.Open, ResponseType.Ok);
-			fc.Run();
+			string folder = (fc.Run() == (int)ResponseType.Ok) ? fc.Uri : null;
 			fc.Hide();
-			return fc.Uri;
+			return folder;
 		}
 		
 

@@ -71,13 +71,13 @@ namespace OpenVPN.Admin
 			string subj2 = "req -days 3650 -newkey {1} -keyout {2} -out {3} -subj {4}";
 			string args;
 			args = String.Format(subj2,passphrase,QuoteArgument("rsa:" + keysize),QuoteArgument(keyfile),QuoteArgument(requestfile),QuoteArgument(subj));
-			string passout = " -passout " + QuoteArgument("pass:" + passphrase);
+			string passout = " -passout stdin";
 			args += passout;
 			if (config != "")
 				args += String.Format(" -config \"{0}\"",config);
 			
 			
-			Console.WriteLine(openssl + " " + args.Replace(passout, " -passout pass:****"));
+			Console.WriteLine(openssl + " " + args);
 			Process p = new Process();
 			p.StartInfo.UseShellExecute = false;
 			p.StartInfo.RedirectStandardOutput = false;
@@ -89,7 +89,12 @@ namespace OpenVPN.Admin
 			p.StartInfo.Arguments = args;
 			p.EnableRaisingEvents = true;
 			p.Start();
+			p.StandardInput.WriteLine(passphrase);
+			p.StandardInput.Close();
+			string error = p.StandardError.ReadToEnd();
 			p.WaitForExit();
+			if (p.ExitCode != 0)
+				throw new Exception(error);
 		}
 		
 		

@@ -222,8 +222,7 @@ namespace OpenVPN.Admin
 						valuepair = line.Split(seperator,2);
 						key = (valuepair.Length>0) ? valuepair[0].Trim() : "";
 						value = (valuepair.Length>1) ? valuepair[1].Trim() : "";
-						if (entries[key] == null)
-							entries.Add(key, value);
+						entries.Add(key, value);
 					}
 					else if (line.StartsWith("# description:"))
 					{
@@ -243,11 +242,10 @@ namespace OpenVPN.Admin
 			{
 				if (description != "" && description != null)
 					sw.WriteLine("# description: " + description);
-				string value;
 				foreach (string key in entries.AllKeys)
 				{
-					value = entries[key];
-					sw.WriteLine(key + ((value=="") ? "" : " " + value));
+					foreach (string value in entries.GetValues(key))
+						sw.WriteLine(key + ((value=="") ? "" : " " + value));
 				}
 			}
 			if (name != oldname)
@@ -282,8 +280,7 @@ namespace OpenVPN.Admin
 
 		public static void ClearKey(string key, string passphrase)
 		{
-			string args = String.Format("rsa -passin {0} -in {1} -out {1}",
-			                            QuoteArgument("pass:" + passphrase),
+			string args = String.Format("rsa -passin stdin -in {0} -out {0}",
 			                            QuoteArgument(FileFromKey(key)));
 			Process p = new Process();
 			p.StartInfo.UseShellExecute = false;
@@ -296,6 +293,8 @@ namespace OpenVPN.Admin
 			p.StartInfo.Arguments = args;
 			p.EnableRaisingEvents = true;
 			p.Start();
+			p.StandardInput.WriteLine(passphrase);
+			p.StandardInput.Close();
 			p.WaitForExit();
 			if (p.StandardError.ReadLine().Trim() != "writing RSA key")
 			{
@@ -306,9 +305,7 @@ namespace OpenVPN.Admin
 
 		public static void ChangeKey(string key, string passphrase, string newpassphase)
 		{
-			string args = String.Format("rsa -des3 -passin {0} -passout {1} -in {2} -out {2}",
-			                            QuoteArgument("pass:" + passphrase),
-			                            QuoteArgument("pass:" + newpassphase),
+			string args = String.Format("rsa -des3 -passin stdin -passout stdin -in {0} -out {0}",
 			                            QuoteArgument(FileFromKey(key)));
 			Process p = new Process();
 			p.StartInfo.UseShellExecute = false;
@@ -321,6 +318,9 @@ namespace OpenVPN.Admin
 			p.StartInfo.Arguments = args;
 			p.EnableRaisingEvents = true;
 			p.Start();
+			p.StandardInput.WriteLine(passphrase);
+			p.StandardInput.WriteLine(newpassphase);
+			p.StandardInput.Close();
 			p.WaitForExit();
 			if (p.StandardError.ReadLine().Trim() != "writing RSA key")
 			{
@@ -464,7 +464,7 @@ namespace OpenVPN.Admin
 							value = (Active ? "Active" : "Inactive" );
 							break;
 						default:
-							value = entries[key];
+							value = (entries.GetValues(key) == null) ? null : entries.GetValues(key)[0];
 							break;
 				}
 				return (value == null) ? "" : value;
@@ -476,7 +476,13 @@ namespace OpenVPN.Admin
 				else if (entries[key] == null)
 					entries.Add(key, value);
 				else
+				{
+					// only the first of a repeated directive is edited; the others stay
+					string[] values = entries.GetValues(key);
 					entries[key] = value;
+					for (int i = 1; i < values.Length; i++)
+						entries.Add(key, values[i]);
+				}
 			}
 		}
 	}
