@@ -68,11 +68,8 @@ namespace OpenVPN.Admin
 			subj += (organization=="") ? "" : "/O=" + organization;
 			subj += (unit=="") ? "" : "/OU=" + unit;
 			
-			string subj2 = "req -days 3650 -newkey {1} -keyout {2} -out {3} -subj {4}";
-			string args;
-			args = String.Format(subj2,passphrase,QuoteArgument("rsa:" + keysize),QuoteArgument(keyfile),QuoteArgument(requestfile),QuoteArgument(subj));
-			string passout = " -passout stdin";
-			args += passout;
+			string args = String.Format("req -days 3650 -newkey {0} -keyout {1} -out {2} -subj {3} -passout stdin",
+			                            QuoteArgument("rsa:" + keysize),QuoteArgument(keyfile),QuoteArgument(requestfile),QuoteArgument(subj));
 			if (config != "")
 				args += String.Format(" -config \"{0}\"",config);
 			
