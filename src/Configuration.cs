@@ -152,10 +152,10 @@ namespace OpenVPN.Admin
 		{
 			string path = pid_dir + Path.DirectorySeparatorChar + "openvpn." + entry + ".status";
 			string contents = GetFileContents(path);
-			string st_b = "";
-			string ts_b = "";
-			string st_p = "";
-			string ts_p = "";
+			string tuntap_read = "";
+			string tuntap_write = "";
+			string tcpudp_read = "";
+			string tcpudp_write = "";
 			if (!File.Exists(path))
 				return "Inactive";
 			if (contents == null || contents == "")
@@ -164,15 +164,15 @@ namespace OpenVPN.Admin
 			MatchCollection mc = Regex.Matches(contents, @"bytes\,(\d+)");
 			try
 			{
-				st_b = mc[0].Result("$1");
-				ts_b = mc[1].Result("$1");
-				st_p = mc[2].Result("$1");
-				ts_p = mc[3].Result("$1");
+				tuntap_read = mc[0].Result("$1");
+				tuntap_write = mc[1].Result("$1");
+				tcpudp_read = mc[2].Result("$1");
+				tcpudp_write = mc[3].Result("$1");
 			}
 			catch
 			{
 			}
-			return String.Format("TUN/TAP ({0},{1}) TCP/UDP ({2},{3})",st_b,ts_b, st_p, ts_p);
+			return String.Format("TUN/TAP ({0},{1}) TCP/UDP ({2},{3})",tuntap_read,tuntap_write, tcpudp_read, tcpudp_write);
 		}
 		
 		// -------------------------------
@@ -180,7 +180,7 @@ namespace OpenVPN.Admin
 		// -------------------------------
 		public Configuration(string entry)
 		{
-			entries = new System.Collections.Specialized.NameValueCollection();
+			entries = new NameValueCollection();
 			filename = FileFromEntry(entry);
 			name = entry;
 			oldname = entry;
@@ -210,8 +210,8 @@ namespace OpenVPN.Admin
 			string key;
 			string value;
 			string[] valuepair;
-			char[]seperator = new char[] {' '};
-			char[]seperator2 = new char[] {':'};
+			char[]space = new char[] {' '};
+			char[]colon = new char[] {':'};
 			using(StreamReader sr = new StreamReader(FileName))
 			{
 				while (sr.Peek() >= 0)
@@ -219,14 +219,14 @@ namespace OpenVPN.Admin
 					line = sr.ReadLine().Trim();
 					if (line.Length > 0 && line[0] != '#' && line[0] != ';')
 					{
-						valuepair = line.Split(seperator,2);
+						valuepair = line.Split(space,2);
 						key = (valuepair.Length>0) ? valuepair[0].Trim() : "";
 						value = (valuepair.Length>1) ? valuepair[1].Trim() : "";
 						entries.Add(key, value);
 					}
 					else if (line.StartsWith("# description:"))
 					{
-						valuepair = line.Split(seperator2,2);
+						valuepair = line.Split(colon,2);
 						description = (valuepair.Length>1) ? valuepair[1].Trim() : "";
 					}
 
@@ -303,7 +303,7 @@ namespace OpenVPN.Admin
 		}
 
 
-		public static void ChangeKey(string key, string passphrase, string newpassphase)
+		public static void ChangeKey(string key, string passphrase, string newpassphrase)
 		{
 			string args = String.Format("rsa -des3 -passin stdin -passout stdin -in {0} -out {0}",
 			                            QuoteArgument(FileFromKey(key)));
@@ -319,7 +319,7 @@ namespace OpenVPN.Admin
 			p.EnableRaisingEvents = true;
 			p.Start();
 			p.StandardInput.WriteLine(passphrase);
-			p.StandardInput.WriteLine(newpassphase);
+			p.StandardInput.WriteLine(newpassphrase);
 			p.StandardInput.Close();
 			p.WaitForExit();
 			if (p.StandardError.ReadLine().Trim() != "writing RSA key")
@@ -385,7 +385,7 @@ namespace OpenVPN.Admin
 			string pidfile = pid_dir + dir_char + "openvpn." + entry + ".pid";
 			string statfile = pid_dir + dir_char + "openvpn." + entry + ".status";
 			int pid = int.Parse(GetFileContents(pidfile, true));
-			Mono.Unix.Native.Syscall.kill(pid,Mono.Unix.Native.Signum.SIGKILL);
+			Syscall.kill(pid,Signum.SIGKILL);
 			File.Delete(pidfile);
 			File.Delete(statfile);
 		}
