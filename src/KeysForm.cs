@@ -41,7 +41,7 @@ namespace OpenVPN.Admin
 
             public ResponseType QuestionBox(string message)
             {
-                  MessageDialog md = new MessageDialog(keysForm, DialogFlags.DestroyWithParent, MessageType.Question, ButtonsType.YesNo, message, new object[0]);
+                  MessageDialog md = new MessageDialog(keysForm, DialogFlags.DestroyWithParent, MessageType.Question, ButtonsType.YesNo, message);
 
                   ResponseType ret = (ResponseType) md.Run();
                   md.Destroy();
@@ -51,7 +51,7 @@ namespace OpenVPN.Admin
 
             public void MsgBox(string message)
             {
-                  MessageDialog md = new MessageDialog(keysForm, DialogFlags.DestroyWithParent, MessageType.Info, ButtonsType.Ok, message, new object[0]);
+                  MessageDialog md = new MessageDialog(keysForm, DialogFlags.DestroyWithParent, MessageType.Info, ButtonsType.Ok, message);
 
                   md.Run();
                   md.Destroy();
@@ -59,7 +59,7 @@ namespace OpenVPN.Admin
 
             public void ErrorBox(string message)
             {
-                  MessageDialog md = new MessageDialog(keysForm, DialogFlags.DestroyWithParent, MessageType.Error, ButtonsType.Ok, message, new object[0]);
+                  MessageDialog md = new MessageDialog(keysForm, DialogFlags.DestroyWithParent, MessageType.Error, ButtonsType.Ok, message);
 
                   md.Run();
                   md.Destroy();
@@ -86,7 +86,7 @@ namespace OpenVPN.Admin
             protected void on_add_clicked(object o, EventArgs args)
             {
                   FileChooserDialog chooser = new FileChooserDialog(Catalog.GetString("Select Key File"),
-                                                                    keysForm, Gtk.FileChooserAction.Open, new object[0]);
+                                                                    keysForm, Gtk.FileChooserAction.Open);
 
                   chooser.AddButton(Stock.Cancel, ResponseType.Cancel);
                   chooser.AddButton(Stock.Open, ResponseType.Ok);

@@ -80,7 +80,7 @@ namespace OpenVPN.Admin
 
             public ResponseType MessageBox(MessageType type, ButtonsType buttons, string message)
             {
-                  MessageDialog md = new MessageDialog(this, DialogFlags.DestroyWithParent, type, buttons, message, new object[0]);
+                  MessageDialog md = new MessageDialog(this, DialogFlags.DestroyWithParent, type, buttons, message);
 
                   ResponseType ret = (ResponseType) md.Run();
                   md.Destroy();
